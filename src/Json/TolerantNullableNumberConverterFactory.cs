@@ -81,3 +81,47 @@ public sealed class TolerantNullableInt32Converter : JsonConverter<int?>
         writer.WriteNullValue();
     }
 }
+
+/// <summary><c>long?</c> için toleranslı converter.</summary>
+public sealed class TolerantNullableInt64Converter : JsonConverter<long?>
+{
+    public override long? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        if (reader.TokenType == JsonTokenType.Null)
+        {
+            return null;
+        }
+
+        if (reader.TokenType == JsonTokenType.Number)
+        {
+            return reader.GetInt64();
+        }
+
+        if (reader.TokenType == JsonTokenType.String)
+        {
+            var str = reader.GetString()?.Trim();
+            if (string.IsNullOrEmpty(str) || string.Equals(str, "null", StringComparison.OrdinalIgnoreCase))
+            {
+                return null;
+            }
+
+            if (long.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
+            {
+                return value;
+            }
+        }
+
+        throw new JsonException($"Cannot convert '{reader.TokenType}' to long?");
+    }
+
+    public override void Write(Utf8JsonWriter writer, long? value, JsonSerializerOptions options)
+    {
+        if (value is { } n)
+        {
+            writer.WriteNumberValue(n);
+            return;
+        }
+
+        writer.WriteNullValue();
+    }
+}
