@@ -271,12 +271,13 @@ public static class McpUnknownArgumentFilter
 
             foreach (var type in types)
             {
-                if (!type.IsClass || type.IsAbstract)
+                // A static class is abstract and sealed; it still holds tools.
+                if (!type.IsClass || (type.IsAbstract && !type.IsSealed))
                     continue;
                 if (type.GetCustomAttribute<ModelContextProtocol.Server.McpServerToolTypeAttribute>() is null)
                     continue;
 
-                foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance))
+                foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static))
                 {
                     var toolAttr = method.GetCustomAttribute<ModelContextProtocol.Server.McpServerToolAttribute>();
                     // Only methods with an explicit tool name are mapped; a nameless attribute

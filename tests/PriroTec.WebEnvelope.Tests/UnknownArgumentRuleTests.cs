@@ -29,7 +29,8 @@ public sealed class UnknownArgumentRuleTests
     {
         var map = McpUnknownArgumentFilter.BuildParameterMap([typeof(TestTools).Assembly]);
 
-        Assert.Equal(["probe", "shape"], map.Keys.Order());
+        Assert.Equal(["echo", "probe", "shape"], map.Keys.Order());
+        Assert.Equal(["text"], map["echo"]);
         Assert.Equal(["count", "items", "mode", "total"], map["probe"].Order());
     }
 }
@@ -45,4 +46,11 @@ public sealed class NamelessTools
 {
     [McpServerTool]
     public string Nameless(string text) => text;
+}
+
+[McpServerToolType]
+public static class StaticTools
+{
+    [McpServerTool(Name = "echo")]
+    public static string Echo(string text) => text;
 }
