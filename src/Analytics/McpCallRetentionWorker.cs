@@ -58,7 +58,7 @@ public sealed class McpCallRetentionWorker : BackgroundService
             await using var scope = _serviceProvider.CreateAsyncScope();
             var currentUser = scope.ServiceProvider.GetRequiredService<CurrentContextUser>();
             // The store is given a fixed system user for this run.
-            currentUser.User = new UserInfo { UserId = "-200", UserName = "hosted_service" };
+            currentUser.User = new UserInfo { UserId = McpCallCaptureWorker.SentinelUserId, UserName = McpCallCaptureWorker.SentinelUserName };
 
             int removed = await scope.ServiceProvider.GetRequiredService<IMcpCallCaptureStore>()
                 .PruneAsync(settings.RetentionDays, ct);
