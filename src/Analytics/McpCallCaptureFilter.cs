@@ -161,14 +161,14 @@ public static class McpCallCaptureFilter
 				var sw = System.Diagnostics.Stopwatch.StartNew();
 				// Korelasyon icin mevcut Activity id'si, yoksa yeni bir guid.
 				var correlationId = System.Diagnostics.Activity.Current?.Id ?? Guid.NewGuid().ToString("N");
-				// Result stays null when the call throws, so ResultIsError and ResultTextBlocks
+				// Result stays null when the call throws, so IsError and ContentTexts
 				// are null for thrown calls.
 				CallToolResult result = null;
 				string thrownOutcome = null;
 				try
 				{
 					// Outcome stays null on a normal return; an error result reported by the tool
-					// shows up only through ResultIsError.
+					// shows up only through IsError.
 					result = await next(context, cancellationToken);
 					return result;
 				}

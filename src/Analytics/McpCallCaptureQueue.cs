@@ -8,7 +8,7 @@ namespace PriroTec.WebEnvelope.Analytics;
 
 /// <summary>
 /// A captured MCP tool call — the envelope-level record the background worker turns into an
-/// McpCallRecord. Built by <see cref="McpCallAuditMiddleware"/> (which observed the
+/// McpCallRecord. Built by <see cref="McpCallCaptureFilter"/> (which observed the
 /// result/exception).
 /// </summary>
 public sealed record McpCallCaptureWorkItem(
@@ -37,7 +37,7 @@ public sealed record McpCallCaptureWorkItem(
     string? SandboxJobId = null);
 
 /// <summary>
-/// Bounded in-memory queue between <see cref="McpCallAuditMiddleware"/> (producer, in the request
+/// Bounded in-memory queue between <see cref="McpCallCaptureFilter"/> (producer, in the request
 /// path) and <see cref="McpCallCaptureWorker"/> (consumer, a BackgroundService). Drop-OLDEST on
 /// overflow: the enqueue never blocks the caller, and a dropped item is counted by the metrics —
 /// never a user-facing error.
