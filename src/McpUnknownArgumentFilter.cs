@@ -90,7 +90,7 @@ public static class McpUnknownArgumentFilter
             $"MCP tool '{observation.ToolName}' tanimsiz parametre aldi: " +
                 $"{string.Join(",", observation.UnknownKeys)}. Gecerli parametreler: " +
                 $"{string.Join(",", observation.KnownKeys)}.",
-            errors!);
+            errors);
     }
 
     /// <summary>
